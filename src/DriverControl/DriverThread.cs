@@ -243,7 +243,7 @@ namespace DriverControl
 				if (requestLength > requestHeaderSize)
 				{
 					data = new byte[requestLength - requestHeaderSize];
-					Marshal.Copy(new IntPtr(request.ToInt32() + requestHeaderSize), data, 0, (int)requestLength - requestHeaderSize);
+					Marshal.Copy(new IntPtr(request.ToInt64() + requestHeaderSize), data, 0, (int)requestLength - requestHeaderSize);
 					Log.Info("Data", data);
 				}
 				else
@@ -276,13 +276,19 @@ namespace DriverControl
 							// reconnect a session the suspend never closed.
 							this.SuspendDisconnected = false;
 
+							// Status 0 with length 4 is set before the address is read. If Connect throws,
+							// the catch blocks overwrite only this word, so the driver gets a
+							// 4-byte error answer.
+							Marshal.WriteInt32(response, 0);
+							responseLength = 4;
+
 							// The payload is a 4-byte connectBy selector followed by UTF-16 chars
 							// with trailing NULs removed. An odd last byte is dropped by the
 							// division. With 4 bytes or fewer, the address is left as it was and
 							// the previous one is used.
 							if (data.Length > 4)
 							{
-								uint connectBy = (uint)Marshal.ReadInt32(data, 0);
+								uint connectBy = BitConverter.ToUInt32(data, 0);
 								char[] addr = new char[(data.Length - 4)/2];
 								Buffer.BlockCopy(data, 4, addr, 0, addr.Length * 2);
 								while (addr.Length > 0 && addr[addr.Length - 1] == 0)
@@ -312,11 +318,6 @@ namespace DriverControl
 							}
 							
 
-							// Status 0 with length 4 is set before connecting. If Connect throws,
-							// the catch blocks overwrite only this word, so the driver gets a
-							// 4-byte error answer.
-							Marshal.WriteInt32(response, 0);
-							responseLength = 4;
 							Reader.SetTimeout((int)requestHeader.ulTimeout); //Host->Reader transaction timeout
 							Reader.ConnectTimeout = (int)requestHeader.ulTimeout;
 							byte cardStatus = Reader.Connect();
@@ -325,14 +326,14 @@ namespace DriverControl
 
 							// The card status byte is only appended after a successful connect.
 							responseLength = 5;
-							Marshal.WriteByte(new IntPtr(response.ToInt32() + 4), 0); //Status information 0 = no card, 1 = card insert, 2 = card removed
+							Marshal.WriteByte(new IntPtr(response.ToInt64() + 4), 0); //Status information 0 = no card, 1 = card insert, 2 = card removed
 							if (cardStatus == 192)
 							{
-								Marshal.WriteByte(new IntPtr(response.ToInt32() + 4), 1);
+								Marshal.WriteByte(new IntPtr(response.ToInt64() + 4), 1);
 							}
 							else if (cardStatus == 193)
 							{
-								Marshal.WriteByte(new IntPtr(response.ToInt32() + 4), 2);
+								Marshal.WriteByte(new IntPtr(response.ToInt64() + 4), 2);
 							}
 						
 						}
@@ -452,7 +453,7 @@ namespace DriverControl
 								}
 								else
 								{
-									Marshal.Copy(ccidResponse, 0, new IntPtr(response.ToInt32() + 4), responseSize);								
+									Marshal.Copy(ccidResponse, 0, new IntPtr(response.ToInt64() + 4), responseSize);								
 									responseLength+= (uint)responseSize;
 								}
 							}
