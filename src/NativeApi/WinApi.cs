@@ -68,7 +68,6 @@ namespace NativeApi
 			public string DevicePath;
 		}
 
-		public const uint DEVICE_NOTIFY_WINDOW_HANDLE = 0x00000000;
 		public const uint DEVICE_NOTIFY_SERVICE_HANDLE = 0x00000001;
 
 		public const uint DBT_DEVICEARRIVAL = 0x8000;
