@@ -97,13 +97,14 @@ namespace DriverControl
 				// so nothing is sent back.
 				uint requestLength = 0;
 				uint responseLength = 0;
+				ManualResetEvent DriverRequestSentEvent = new ManualResetEvent(false);
 				while (!StopThread.WaitOne(0, false))
 				{
 					try
 					{
 						DeviceIoOverlapped overlapped = new DeviceIoOverlapped();
 				
-						ManualResetEvent DriverRequestSentEvent = new ManualResetEvent(false);
+						DriverRequestSentEvent.Reset();
 						overlapped.ClearAndSetEvent(DriverRequestSentEvent.SafeWaitHandle.DangerousGetHandle());
 
 						WaitHandle[] eventHandles = {StopThread, DriverRequestSentEvent};
@@ -196,6 +197,7 @@ namespace DriverControl
 		
 				Marshal.FreeHGlobal(requestBuffer);
 				Marshal.FreeHGlobal(responseBuffer);
+				DriverRequestSentEvent.Close();
 				if (notificationHandle != IntPtr.Zero)
 				{
 					WinApi.UnregisterDeviceNotification(notificationHandle);
@@ -480,10 +482,34 @@ namespace DriverControl
 
 					default:
 						Log.Critical("Unknown request {0}", requestHeader.ulRequest);
+						// Answered with an error, so the answer to the previous request is not sent again.
+						Marshal.WriteInt32(response, unchecked((int)0xC0000001));
+						responseLength = 4;
 						break;
 				}
 			}
 			Log.Exit();
+		}
+
+		/// <summary>
+		/// DeviceIoControl on the handle, which is opened for overlapped I/O: it waits until the
+		/// driver has completed the call.
+		/// </summary>
+		private bool DeviceIoControlAndWait(uint ioControlCode, IntPtr inBuffer, uint inBufferSize, IntPtr outBuffer, uint outBufferSize, ref uint bytesReturned)
+		{
+			DeviceIoOverlapped overlapped = new DeviceIoOverlapped();
+			using (ManualResetEvent completedEvent = new ManualResetEvent(false))
+			{
+				overlapped.ClearAndSetEvent(completedEvent.SafeWaitHandle.DangerousGetHandle());
+				bool success = WinApi.DeviceIoControl(DriverHandle, ioControlCode, inBuffer, inBufferSize, outBuffer, outBufferSize, ref bytesReturned, overlapped.GlobalOverlapped);
+				if (!success && Marshal.GetLastWin32Error() == WinApi.ERROR_IO_PENDING)
+				{
+					success = WinApi.GetOverlappedResult(DriverHandle, overlapped.GlobalOverlapped, ref bytesReturned, true);
+				}
+				// The structure must outlive the call, or its finalizer could free it while the driver writes to it.
+				GC.KeepAlive(overlapped);
+				return success;
+			}
 		}
 
 		/// <summary>
@@ -501,7 +527,7 @@ namespace DriverControl
 			requestLength = 4;
 
 			Log.Info("Calling DeviceIoControl");
-			bool success = WinApi.DeviceIoControl(DriverHandle, CM_IOCTL_ENCODER_DISCONNECT, requestBuffer, requestLength, responseBuffer, BUFFER_SIZE, ref responseLength, IntPtr.Zero);
+			bool success = DeviceIoControlAndWait(CM_IOCTL_ENCODER_DISCONNECT, requestBuffer, requestLength, responseBuffer, BUFFER_SIZE, ref responseLength);
 			if (!success)
 			{
 				Log.Critical("DeviceIoControl failed, LastError = {0}", Marshal.GetLastWin32Error());
@@ -535,7 +561,7 @@ namespace DriverControl
 				requestLength = 4;
 
 				Log.Info("Calling DeviceIoControl");
-				bool success = WinApi.DeviceIoControl(DriverHandle, CM_IOCTL_ENCODER_DISCONNECT, requestBuffer, requestLength, responseBuffer, BUFFER_SIZE, ref responseLength, IntPtr.Zero);
+				bool success = DeviceIoControlAndWait(CM_IOCTL_ENCODER_DISCONNECT, requestBuffer, requestLength, responseBuffer, BUFFER_SIZE, ref responseLength);
 				if (!success)
 				{
 					Log.Critical("DeviceIoControl failed, LastError = {0}", Marshal.GetLastWin32Error());
@@ -569,7 +595,7 @@ namespace DriverControl
 				requestLength = 4;
 
 				Log.Info("Calling DeviceIoControl");
-				bool success = WinApi.DeviceIoControl(DriverHandle, CM_IOCTL_ENCODER_CONNECT, requestBuffer, requestLength, responseBuffer, BUFFER_SIZE, ref responseLength, IntPtr.Zero);
+				bool success = DeviceIoControlAndWait(CM_IOCTL_ENCODER_CONNECT, requestBuffer, requestLength, responseBuffer, BUFFER_SIZE, ref responseLength);
 				if (!success)
 				{
 					Log.Critical("DeviceIoControl failed, LastError = {0}", Marshal.GetLastWin32Error());
@@ -613,7 +639,7 @@ namespace DriverControl
             
 			Log.Info("Calling DeviceIoControl");
 			// These control codes are sent with no input data, length 0.
-			bool success = WinApi.DeviceIoControl(DriverHandle, request, requestBuffer, requestLength, responseBuffer, BUFFER_SIZE, ref responseLength, IntPtr.Zero);
+			bool success = DeviceIoControlAndWait(request, requestBuffer, requestLength, responseBuffer, BUFFER_SIZE, ref responseLength);
 			if (!success)
 			{
 				Log.Critical("DeviceIoControl failed, LastError = {0}", Marshal.GetLastWin32Error());

@@ -56,7 +56,15 @@ namespace DriverControl
 			{
 				ArrayList DriverDevicePresentList = new ArrayList();
 
-				NumOfDrivers = EnumDrivers(ref DriverDevicePresentList);
+				try
+				{
+					NumOfDrivers = EnumDrivers(ref DriverDevicePresentList);
+				}
+				catch (Exception)
+				{
+					// A failed pass ends the thread, after the cleanup below.
+					break;
+				}
 				if (NumOfDrivers != NumOfDriversOld)
 				{
 					Logging.Log.Info("Number of drivers changed, now {0} drivers", NumOfDrivers);
@@ -143,7 +151,8 @@ namespace DriverControl
 											   IntPtr.Zero,
 											   WinApi.DIGCF_PRESENT |
 											   WinApi.DIGCF_INTERFACEDEVICE);
-			// A failed class lookup throws, which ends this thread's procedure.
+			// A failed class lookup throws, which ends this thread's procedure once it has stopped
+			// its workers.
 			if (hDevInfo == INVALID_HANDLE_VALUE)
 			{
 				Logging.Log.Critical("SetupDiGetClassDevs returned INVALID_HANDLE_VALUE, LastError = {0}", Marshal.GetLastWin32Error());
@@ -254,13 +263,14 @@ namespace DriverControl
 								for (int i = 0; i < DriverList.Count; i++)
 								{
 									DriverThread driver = (DriverThread)DriverList[i];
-									// Only the worker holding the queried handle is stopped and
-									// not removed from the list; the next enumeration removes it
-									// once the device is gone.
+									// Only the worker holding the queried handle is stopped, and
+									// removed from the list, so that the next enumeration starts a
+									// new one if the removal is cancelled.
 									if (driver.DeviceHandle == DevBroadcastHandle.dbch_handle)
 									{
 										Logging.Log.Info("Stopping driver thread for {0}", driver.DeviceName);
 										driver.Stop();
+										DriverList.RemoveAt(i);
 										break;
 									}
 								}

@@ -149,7 +149,7 @@ namespace Logging
                         {
                             sf = new StackFrame(framenr++, true);
                         }
-                        while(sf.GetFileName().Contains("Log.cs"));
+                        while(sf.GetMethod().DeclaringType == typeof(Log));
 
                         filepath = sf.GetFileName();
                         linenr   = sf.GetFileLineNumber().ToString();

@@ -552,17 +552,18 @@ namespace TcpipCommunication
             }
 
             // When one PETP reply carries several CCID frames, the earlier ones are skipped and
-            // only the last frame is returned to the caller.
+            // only the last frame is returned to the caller. A later frame may come under its own
+            // PETP header.
             while (offset + 1 + 10 + dataLength + 1 < length)
             {
                 Log.Info("More than one ccid response in one PETP message response");
+                offset += 1 + 10 + dataLength + 1;
                 if (data[offset] == DestinationId)
                 {
                 // Be safe and only eat up petp headers, in case the dest spec is not followed
                 offset += PetpHeader.Size;
                 }
 
-                offset += 1 + 10 + dataLength + 1;
                 if (offset + 1 + 1 + 4 > length)
                 {
                     Log.Critical("Received no full CcidResponse header");

@@ -115,6 +115,7 @@ namespace TcpipCommunication
                         HostSocket.Disconnect(false);
 
                         // Cleanup
+                        HostSocket.Close();
                         HostSocket = new Socket(AddressFamily.InterNetwork,SocketType.Stream,ProtocolType.Tcp);
                     }
 
@@ -144,7 +145,9 @@ namespace TcpipCommunication
                 else
                 {
                     Logging.Log.Info("Timeout ({0}ms) while trying to connect to printer", timeout);
-                    // On timeout the BeginConnect is still pending and may complete later.
+                    // Closing the socket ends the pending BeginConnect, so it cannot connect later.
+                    HostSocket.Close();
+                    HostSocket = new Socket(AddressFamily.InterNetwork,SocketType.Stream,ProtocolType.Tcp);
                     throw new ApplicationException("Timeout while trying to connect to printer");
                 }
 
@@ -200,6 +203,7 @@ namespace TcpipCommunication
                 HostSocket.Disconnect(false);
 
                 // Cleanup
+                HostSocket.Close();
                 HostSocket = new Socket(AddressFamily.InterNetwork,SocketType.Stream,ProtocolType.Tcp);
 
             }
@@ -258,6 +262,21 @@ namespace TcpipCommunication
                 throw new ApplicationException("Not connected");
             }
             Logging.Log.Exit();
+            return bytesReceived;
+        }
+
+        /**
+         * Receive data for the listener
+         *
+         * A peer that closed the connection gives 0 bytes; that ends the connection as a reset does.
+         */
+        private int ReceiveWhileConnected(byte[] buffer, int index, int count)
+        {
+            int bytesReceived = Receive(buffer, index, count);
+            if (bytesReceived == 0)
+            {
+                throw new SocketException((int)SocketError.ConnectionReset);
+            }
             return bytesReceived;
         }
 
@@ -322,7 +341,10 @@ namespace TcpipCommunication
                 Logging.Log.Info2("Calling BeginReceive");
                 try
                 {
-                    HostSocket.BeginReceive(buffer, 0, buffer.Length, SocketFlags.None, new AsyncCallback(ListenerCallback), buffer);
+                    // Only the header is asked for, so the bytes of a following message are left
+                    // for the next receive. The callback ends the receive on this very socket.
+                    Socket socket = HostSocket;
+                    socket.BeginReceive(buffer, 0, ProtocolHeaderSize, SocketFlags.None, new AsyncCallback(ar => ListenerCallback(socket, ar)), buffer);
                 }
                 catch (SocketException e)
                 {
@@ -343,14 +365,15 @@ namespace TcpipCommunication
 
                             HostSocket.Shutdown(SocketShutdown.Both);
                             HostSocket.Disconnect(false);
-
-                            // Cleanup
-                            HostSocket = new Socket(AddressFamily.InterNetwork,SocketType.Stream,ProtocolType.Tcp);
                         }
                         catch
                         {
                             /* Silently ignore */
                         }
+
+                        // Cleanup, also when the reset connection could not be shut down
+                        HostSocket.Close();
+                        HostSocket = new Socket(AddressFamily.InterNetwork,SocketType.Stream,ProtocolType.Tcp);
                     }
                     else
                     {
@@ -372,7 +395,7 @@ namespace TcpipCommunication
 
             Logging.Log.Exit();
         }
-        private void ListenerCallback(IAsyncResult ar)
+        private void ListenerCallback(Socket socket, IAsyncResult ar)
         {
             Logging.Log.Entry();
 
@@ -381,14 +404,14 @@ namespace TcpipCommunication
                 byte[] responseBuffer = (byte[])ar.AsyncState;
 
                 // Read data received
-                int offset = HostSocket.EndReceive(ar);
+                int offset = socket.EndReceive(ar);
 
                 Logging.Log.Info2("Initial data received:", responseBuffer, offset);
 
                 // Recive the entire protocol header
                 while (offset < ProtocolHeaderSize)
                 {
-                    offset += Receive(responseBuffer, offset, ProtocolHeaderSize - offset);
+                    offset += ReceiveWhileConnected(responseBuffer, offset, ProtocolHeaderSize - offset);
                 }
 
                 // Get length of message
@@ -397,7 +420,7 @@ namespace TcpipCommunication
                 // Recive the entire message
                 while (offset < ProtocolHeaderSize + length)
                 {
-                    offset += Receive(responseBuffer, offset, (ProtocolHeaderSize + length) - offset);
+                    offset += ReceiveWhileConnected(responseBuffer, offset, (ProtocolHeaderSize + length) - offset);
                 }
 
                 Logging.Log.Info("Total data received:", responseBuffer, offset);
@@ -423,14 +446,15 @@ namespace TcpipCommunication
 
                         HostSocket.Shutdown(SocketShutdown.Both);
                         HostSocket.Disconnect(false);
-
-                        // Cleanup
-                        HostSocket = new Socket(AddressFamily.InterNetwork,SocketType.Stream,ProtocolType.Tcp);
                     }
                     catch
                     {
                         /* Silently ignore */
                     }
+
+                    // Cleanup, also when the reset connection could not be shut down
+                    HostSocket.Close();
+                    HostSocket = new Socket(AddressFamily.InterNetwork,SocketType.Stream,ProtocolType.Tcp);
                 }
                 else if (e.SocketErrorCode == SocketError.OperationAborted)
                 {

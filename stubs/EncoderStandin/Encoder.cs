@@ -2,7 +2,9 @@
 // computes each answer from the message it receives, as the service's PetpReader expects.
 // Arguments: [port, default 22222] [serial number as 8 hex characters, default 00000001].
 // Standard input, one command a line: insert and remove change its card and send a CARD_EVENT
-// to the session's connection; expire ends the session, as its own session timeout would.
+// to the session's connection (with "late", right behind its next answer, in the same write);
+// expire ends the session, as its own session timeout would; extend puts a time extension frame
+// before the next TRANSFER answer, in the same message; close closes the session's connection.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -52,6 +54,8 @@ namespace EncoderStandin
         private byte LastSessionId;
         private byte SessionDestination;
         private NetworkStream SessionStream;
+        private byte[] PendingCardEvent;
+        private bool ExtendNextTransfer;
 
         public Encoder(int port, string serialNumber)
         {
@@ -100,13 +104,15 @@ namespace EncoderStandin
 
         public void Command(string line)
         {
-            switch (line.Trim())
+            string[] words = line.Trim().Split(' ');
+            bool late = words.Length == 2 && words[1] == "late";
+            switch (words[0])
             {
                 case "insert":
-                    ChangeCard(true);
+                    ChangeCard(true, late);
                     break;
                 case "remove":
-                    ChangeCard(false);
+                    ChangeCard(false, late);
                     break;
                 case "expire":
                     lock (StateLock)
@@ -114,13 +120,22 @@ namespace EncoderStandin
                         EndSession();
                     }
                     break;
+                case "extend":
+                    lock (StateLock)
+                    {
+                        ExtendNextTransfer = true;
+                    }
+                    break;
+                case "close":
+                    CloseSession();
+                    break;
                 default:
-                    Console.Error.WriteLine("Unknown command {0}; the commands are insert, remove and expire", line);
+                    Console.Error.WriteLine("Unknown command {0}; the commands are insert, remove, expire, extend and close", line);
                     break;
             }
         }
 
-        private void ChangeCard(bool present)
+        private void ChangeCard(bool present, bool late)
         {
             NetworkStream stream;
             byte[] cardEvent;
@@ -129,6 +144,11 @@ namespace EncoderStandin
                 CardPresent = present;
                 stream = SessionStream;
                 cardEvent = Message(SessionDestination, SessionId, CARD_EVENT, CardStatus(), null);
+                if (late)
+                {
+                    PendingCardEvent = cardEvent;
+                    stream = null;
+                }
             }
             if (stream != null)
             {
@@ -139,6 +159,17 @@ namespace EncoderStandin
         private byte CardStatus()
         {
             return CardPresent ? CARD_PRESENT : CARD_NOT_PRESENT;
+        }
+
+        /// <summary>
+        /// Closes the connection that holds the session.
+        /// </summary>
+        private void CloseSession()
+        {
+            lock (StateLock)
+            {
+                Clients.FindAll(client => client.Connected && client.GetStream() == SessionStream).ForEach(client => client.Close());
+            }
         }
 
         private void EndSession()
@@ -182,7 +213,16 @@ namespace EncoderStandin
                     {
                         break;
                     }
-                    Write(stream, Answer(stream, header, body));
+                    byte[] answer = Answer(stream, header, body);
+                    lock (StateLock)
+                    {
+                        if (PendingCardEvent != null && stream == SessionStream)
+                        {
+                            answer = Concat(answer, PendingCardEvent);
+                            PendingCardEvent = null;
+                        }
+                    }
+                    Write(stream, answer);
                 }
             }
             catch (Exception ex) when (ex is IOException || ex is ObjectDisposedException)
@@ -221,6 +261,14 @@ namespace EncoderStandin
             {
                 stream.Write(message, 0, message.Length);
             }
+        }
+
+        private static byte[] Concat(byte[] first, byte[] second)
+        {
+            byte[] both = new byte[first.Length + second.Length];
+            first.CopyTo(both, 0);
+            second.CopyTo(both, first.Length);
+            return both;
         }
 
         private static byte[] Message(byte destination, byte session, byte type, byte status, byte[] body)
@@ -273,6 +321,15 @@ namespace EncoderStandin
                         return Message(destination, session, type, SUCCESS, Encoding.ASCII.GetBytes(SerialNumber));
                     case TRANSFER_DEVICE:
                         byte[] frame = CcidReplyFrame(body);
+                        if (frame != null && ExtendNextTransfer)
+                        {
+                            // A time extension frame (status 0x80) first, then the reply under a
+                            // PETP header of its own.
+                            ExtendNextTransfer = false;
+                            byte[] extension = { 0xA5, frame[1], 0, 0, 0, 0, frame[6], frame[7], 0x80, 0x01, 0x00, 0 };
+                            extension[11] = Lrc(extension, 1, 10);
+                            frame = Concat(extension, Message(destination, session, TRANSFER_HOST, SUCCESS, frame));
+                        }
                         return Message(destination, session, frame == null ? type : TRANSFER_HOST, frame == null ? ERR_CMD_FAILURE : SUCCESS, frame);
                     default:
                         return Message(destination, session, type, ERR_UNKOWN_REQUEST, null);

@@ -14,6 +14,8 @@ namespace UserModeService.Tests
     {
         private static readonly byte[] Success = { 0, 0, 0, 0 };
         private static readonly byte[] Failure = { 0x01, 0x00, 0x00, 0xC0 };
+        private static readonly byte[] NotConnected = { 0x9D, 0x00, 0x00, 0xC0 };
+        private static readonly byte[] XfrBlock = { 0x6F, 0, 0, 0, 0, 0, 1, 0, 0, 0 };
         private static readonly byte[] NoCard = { 0, 0, 0, 0, 1 };
         private static readonly byte[] ByAddress = ServiceRun.ConnectData(0, "127.0.0.1");
 
@@ -73,6 +75,14 @@ namespace UserModeService.Tests
             byte[] serialEscape = { 0x6B, 1, 0, 0, 0, 0, 8, 0, 0, 0, 0xC4 };
             reply = Run.Request("a", ServiceRun.Transfer, serialEscape);
             Assert.Equal(new byte[] { 0, 0, 0, 0, 0x83, 5, 0, 0, 0, 0, 8, 0, 0, 0, 0xC4, 0x00, 0x12, 0xAB, 0xCD }, reply);
+
+            // A time extension frame before the reply, in the same message, is skipped.
+            Encoder.Command("extend");
+            Assert.Equal(new byte[] { 0, 0, 0, 0, 0x80, 4, 0, 0, 0, 0, 7, 0, 0, 0, 0x01, 0x02, 0x90, 0x00 }, Run.Request("a", ServiceRun.Transfer, xfrBlock));
+
+            // A connection that the encoder closed is not taken for an open one.
+            Encoder.Command("close");
+            Assert.Equal(NotConnected, Run.Request("a", ServiceRun.Transfer, xfrBlock));
         }
 
         [Fact]
@@ -99,6 +109,11 @@ namespace UserModeService.Tests
             WaitForIoctl("a", "3421");
             Encoder.Command("remove");
             WaitForIoctl("a", "3422");
+
+            // A card event right behind an answer, in the same segment, is a message of its own.
+            Encoder.Command("insert late");
+            Assert.Equal(new byte[] { 0, 0, 0, 0, 0x80, 2, 0, 0, 0, 0, 1, 0, 0, 0, 0x90, 0x00 }, Run.Request("a", ServiceRun.Transfer, XfrBlock));
+            ServiceRun.WaitFor(() => Run.IoctlLog("a").Count(line => line == "3421") == 2);
         }
 
         [Fact]

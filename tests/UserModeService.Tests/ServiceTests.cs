@@ -10,6 +10,7 @@ namespace UserModeService.Tests
     public class ServiceTests
     {
         private static readonly byte[] NotConnected = { 0x9D, 0x00, 0x00, 0xC0 };
+        private static readonly byte[] Failure = { 0x01, 0x00, 0x00, 0xC0 };
         private static readonly byte[] XfrBlock = { 0x6F, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0x42 };
 
         [Fact]
@@ -18,6 +19,7 @@ namespace UserModeService.Tests
             using (ServiceRun run = new ServiceRun("a"))
             {
                 Assert.Equal(NotConnected, run.Request("a", ServiceRun.Transfer, XfrBlock));
+                Assert.Equal(Failure, run.Request("a", 7, new byte[0]));
                 Assert.True(run.Stop());
             }
         }
