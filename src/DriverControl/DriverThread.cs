@@ -482,7 +482,8 @@ namespace DriverControl
 
 					default:
 						Log.Critical("Unknown request {0}", requestHeader.ulRequest);
-						// Answered with an error, so the answer to the previous request is not sent again.
+						// Answered with an error, so the answer to the previous request is not sent
+						// again.
 						Marshal.WriteInt32(response, unchecked((int)0xC0000001));
 						responseLength = 4;
 						break;
@@ -506,7 +507,8 @@ namespace DriverControl
 				{
 					success = WinApi.GetOverlappedResult(DriverHandle, overlapped.GlobalOverlapped, ref bytesReturned, true);
 				}
-				// The structure must outlive the call, or its finalizer could free it while the driver writes to it.
+				// The structure must outlive the call, or its finalizer could free it while the
+				// driver writes to it.
 				GC.KeepAlive(overlapped);
 				return success;
 			}
