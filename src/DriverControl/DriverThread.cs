@@ -118,10 +118,10 @@ namespace DriverControl
 							do
 							{
 								returnValue = WaitHandle.WaitAny(eventHandles, 10000, false);
-								// 258 is WaitHandle.WaitTimeout. Every 10 s without a request, a
+								// Every 10 s without a request, a
 								// keep-alive is sent while a session is open. If it fails, the
 								// driver is told the encoder is gone.
-								if (returnValue == 258)
+								if (returnValue == WaitHandle.WaitTimeout)
 								{
 									if (Reader.Connected)
 									{
@@ -136,7 +136,7 @@ namespace DriverControl
 										Log.Info("No Session");
 									}
 								}
-							} while (returnValue == 258);
+							} while (returnValue == WaitHandle.WaitTimeout);
 							// Index 0 is StopThread. The pending request is cancelled and the
 							// while condition then ends the loop.
 							if (returnValue == 0)
