@@ -329,11 +329,11 @@ namespace DriverControl
 							// The card status byte is only appended after a successful connect.
 							responseLength = 5;
 							Marshal.WriteByte(new IntPtr(response.ToInt64() + 4), 0); //Status information 0 = no card, 1 = card insert, 2 = card removed
-							if (cardStatus == 192)
+							if (cardStatus == (byte)PetpReader.Status.CARD_NOT_PRESENT)
 							{
 								Marshal.WriteByte(new IntPtr(response.ToInt64() + 4), 1);
 							}
-							else if (cardStatus == 193)
+							else if (cardStatus == (byte)PetpReader.Status.CARD_PRESENT)
 							{
 								Marshal.WriteByte(new IntPtr(response.ToInt64() + 4), 2);
 							}
@@ -619,12 +619,12 @@ namespace DriverControl
 		public void ProcessCardEvent(int cardStatus)
 		{
 			uint request;
-			if (cardStatus == 192)
+			if (cardStatus == (int)PetpReader.Status.CARD_NOT_PRESENT)
 			{
 				// To stop receiving card events
 				request = CM_IOCTL_ENCODER_STOP_TRACKING;				
 			}
-			else if (cardStatus == 193)
+			else if (cardStatus == (int)PetpReader.Status.CARD_PRESENT)
 			{
 				// To start receiving card events again
 				request = CM_IOCTL_ENCODER_START_TRACKING;
