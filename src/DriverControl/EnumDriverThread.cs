@@ -42,8 +42,8 @@ namespace DriverControl
 			EnumEvent.Reset();
 
 			WaitHandle [] Events = new WaitHandle [2];
-			Events[0] = (WaitHandle)StopThread;
-			Events[1] = (WaitHandle)EnumEvent;
+			Events[0] = StopThread;
+			Events[1] = EnumEvent;
 
 			// Registered before the first enumeration so arrivals during the scan still raise an
 			// event and force a rescan.
